@@ -213,7 +213,7 @@ namespace VODRecorder2
             // Progress<T> is created here on the UI thread, so every Report from the worker runs
             // this handler on the UI thread. That makes it safe to touch controls and Status
             // inside it, even though it may run after the await below has already returned.
-            var progress = new Progress<CutProgressData>(
+            IProgress<CutProgressData> progress = new Progress<CutProgressData>(
                 info =>
                 {
                     switch (info)

@@ -4,7 +4,7 @@ using System.Windows.Controls;
 using VODRecorder2.Controls;
 using System.Windows.Input;
 
-namespace VODRecorder2.Dialog
+namespace VODRecorder2.ViewModel
 {
     public class VideoPlayViewModel : ViewModelBase
     {
