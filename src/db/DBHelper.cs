@@ -1017,10 +1017,9 @@ namespace VODRecorder2.db
 
         public void DeleteTaskUrl(string url)
         {
-            // LIKE with % on both sides deletes every task whose URL contains the given one, and
-            // '%' or '_' inside url act as wildcards.
-            String sql = $"DELETE FROM {TABLE_TASK} WHERE Url LIKE @url";
-            ExecuteNonQuery(LocalDbConnectionString, sql, new SQLiteParameter("@url", "%" + url + "%"));
+            // Matches the whole URL, so a task whose URL contains this one stays.
+            String sql = $"DELETE FROM {TABLE_TASK} WHERE Url = @url";
+            ExecuteNonQuery(LocalDbConnectionString, sql, new SQLiteParameter("@url", url));
         }
     }
 
