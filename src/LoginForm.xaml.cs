@@ -23,11 +23,10 @@ namespace VODRecorder2
 
         private string GetUrlParam(string url, string pName)
         {
-            // Lower-cases the url before matching, so returned values are lower-case too, tokens
-            // included.
-            Regex reg = new Regex(@"(?:^|/?|&)" + pName + @"=([^&]*)(?:&|$)");
+            // The name matches in any case; the value keeps its case, as tokens need.
+            Regex reg = new Regex(@"(?:^|/?|&)" + pName + @"=([^&]*)(?:&|$)", RegexOptions.IgnoreCase);
             // With no match the result is an empty string rather than null.
-            Match m = reg.Match(url.ToLower());
+            Match m = reg.Match(url);
             string pVal = string.Empty;
             if (m.Success)
             {

@@ -491,6 +491,7 @@ namespace VODRecorder2
             string url = Uri.EscapeUriString(string.Format("{4}?video_url={0}&duration={1}&platform_id={2}&room_num={3}&title={5}&user_id={6}&host_name={7}&room_name={8}&url={9}", fileName, duration, platform, room, uploadURL, title, userId, host, roomName, webUrl));
             using (HttpClient http = new HttpClient())
             {
+                bool alreadyUploaded = false;
                 try
                 {
                     // Allows up to five minutes for the server to answer the commit.
@@ -504,15 +505,17 @@ namespace VODRecorder2
                             return info["data"];
                         // The server reports code "10015" when this video was already committed.
                         case "10015":
+                            alreadyUploaded = true;
                             throw new Exception("此视频已经上传成功。");
                         default:
                             throw new Exception(string.Format("上传失败。({0})", info["code"]));
                     }
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (!alreadyUploaded)
                 {
-                    // Every failure is rethrown with the original exception as its inner
-                    // exception, and CommitClip reads that inner exception.
+                    // Every other failure is rethrown with the original exception as its inner
+                    // exception, and CommitClip reads that inner exception; the "10015" exception
+                    // passes unwrapped, which CommitClip reports as AlreadyUploaded.
                     throw new Exception(ex.Message, ex);
                 }
             }
@@ -554,8 +557,9 @@ namespace VODRecorder2
                             // The remote name "<md5>_mp4" must match the name given to the video
                             // upload. Duration is turned into ticks and shown as a time, e.g. 90.5
                             // seconds gives "0:01:30".
-                            await PutVideoAsync(ConfigurationManager.AppSettings["PUT_VIDEO_URL"], md5 + "_mp4", new DateTime(SecToTicks(clipVideo.Duration)).ToString("H:mm:ss"), clipVideo.PlatformId.ToString(), clipVideo.RoomId.ToString(), title, uid, clipVideo.Anchor, clipVideo.RoomTitle, clipVideo.RoomUrl);
-                            progress.Report(new CommitClipProgressInfo { Status = CommitClipProgressData.Done, title = title });
+                            // Done carries the server's video id in Code.
+                            string videoId = await PutVideoAsync(ConfigurationManager.AppSettings["PUT_VIDEO_URL"], md5 + "_mp4", new DateTime(SecToTicks(clipVideo.Duration)).ToString("H:mm:ss"), clipVideo.PlatformId.ToString(), clipVideo.RoomId.ToString(), title, uid, clipVideo.Anchor, clipVideo.RoomTitle, clipVideo.RoomUrl);
+                            progress.Report(new CommitClipProgressInfo { Status = CommitClipProgressData.Done, title = title, Code = videoId });
                         }
                         catch (OperationCanceledException ex)
                         {

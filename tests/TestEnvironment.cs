@@ -5,7 +5,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Threading;
-using Server;
+using System.Collections.Generic;
+using System.Linq;
 using VODRecorder2;
 using VODRecorder2.Core;
 using VODRecorder2.db;
@@ -19,7 +20,8 @@ namespace VODRecorder2.Tests
     public static class TestEnvironment
     {
         private static readonly object Gate = new object();
-        private static StandInServer server;
+        private static Process server;
+        private static readonly List<string> Log = new List<string>();
 
         public static string DbPath => Path.Combine(Directory.GetCurrentDirectory(), "app.db");
 
@@ -32,13 +34,20 @@ namespace VODRecorder2.Tests
             {
                 if (AppHelper.Instance != null)
                     return;
+                // Mono's HttpUtility would otherwise read its encoder from the web settings, which
+                // replaces the settings ConfigurationManager reads with empty web ones.
+                System.Web.Util.HttpEncoder.Current = new System.Web.Util.HttpEncoder();
                 Utils.Init();
                 LiveStream.MyHttpClient.RPCHost = string.Format("http://{0}:{1}", Utils.GET_ROOMINFO_HOST, Utils.GET_ROOMINFO_PORT);
                 AppHelper.AppStart();
             }
         }
 
-        public static StandInServer Server
+        /// <summary>
+        /// The server stand-in, started once as its own process (as the README starts it) with
+        /// the tests' settings; its request log lines are collected.
+        /// </summary>
+        public static List<string> ServerLog
         {
             get
             {
@@ -46,10 +55,20 @@ namespace VODRecorder2.Tests
                 {
                     if (server == null)
                     {
-                        server = new StandInServer(ConfigurationManager.AppSettings) { StreamSeconds = 60 };
-                        server.Start();
+                        string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Server.exe");
+                        string config = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
+                        bool mono = Type.GetType("Mono.Runtime") != null;
+                        server = Process.Start(new ProcessStartInfo(mono ? "mono" : exe, (mono ? $"\"{exe}\" " : "") + $"\"{config}\"")
+                        {
+                            UseShellExecute = false,
+                            RedirectStandardOutput = true,
+                        });
+                        server.OutputDataReceived += (s, e) => { if (e.Data != null) lock (Log) Log.Add(e.Data); };
+                        server.BeginOutputReadLine();
+                        AppDomain.CurrentDomain.DomainUnload += (s, e) => server.Kill();
+                        WaitFor(() => { lock (Log) return Log.Count > 0; });
                     }
-                    return server;
+                    lock (Log) return Log.ToList();
                 }
             }
         }
@@ -60,7 +79,7 @@ namespace VODRecorder2.Tests
         public static UserInfo SignIn(string uid = "tester")
         {
             Start();
-            _ = Server;
+            _ = ServerLog;
             AppHelper.Instance.CurrentUser = new UserInfo { uid = uid, nickName = uid };
             return AppHelper.Instance.CurrentUser;
         }
@@ -95,7 +114,7 @@ namespace VODRecorder2.Tests
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             var ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg",
-                $"-nostdin -loglevel error -y -f lavfi -i testsrc=size=160x120:rate=25 -f lavfi -i sine -t {seconds} -c:v libx264 -preset ultrafast -c:a aac \"{path}\"")
+                $"-nostdin -loglevel error -y -f lavfi -i testsrc=size=160x120:rate=25 -f lavfi -i sine -t {seconds} -c:v libx264 -preset ultrafast -qp 0 -c:a aac \"{path}\"")
             { UseShellExecute = false });
             ffmpeg.WaitForExit();
             return path;

@@ -113,6 +113,7 @@ namespace Server
         {
             try
             {
+                Console.WriteLine($"{context.Request.HttpMethod} {context.Request.Url}");
                 string key = context.Request.Url.GetLeftPart(UriPartial.Path).TrimEnd('/');
                 object reply = routes.TryGetValue(key, out var handler) ? handler(context) : Code("404");
                 if (reply is string text)
