@@ -48,6 +48,8 @@ namespace VODRecorder2
 			Recorder = new VideoRecorder2(TaskList, null);
 			AppHelper.Instance.MainViewModel.TaskList = TaskList;
 			AppHelper.Instance.MainViewModel.Recorder = Recorder;
+			// The list was bound while the window was built, before it was set.
+			AppHelper.Instance.MainViewModel.NotifyPropertyChanged("TaskList");
 			// The two timers are local variables with no other reference kept, and they run for as
 			// long as the window does. Their handlers update the view model from a non-UI thread.
 			System.Timers.Timer downloadTimer = new System.Timers.Timer();
@@ -321,8 +323,49 @@ namespace VODRecorder2
 			}
 		}
 
-		private void CVPriviewBtn_Click(object sender, RoutedEventArgs e)
+		/// <summary>
+		/// Loops the clip in the preview window.
+		/// </summary>
+		private async void CVPriviewBtn_Click(object sender, RoutedEventArgs e)
 		{
+			if ((await AppHelper.Instance.CheckUserAsync()))
+			{
+				ClipVideo clipVideo = (ClipVideo)((FrameworkElement)sender).DataContext;
+				if (!new FileInfo(clipVideo.RecordPath).Exists)
+				{
+					System.Windows.MessageBox.Show("视频不存在!");
+				}
+				else
+				{
+					new VLCPreviewWindow
+					{
+						VideoPath = clipVideo.RecordPath,
+						Owner = this
+					}.ShowDialog();
+				}
+			}
+		}
+
+		/// <summary>
+		/// Marks the calendar days that hold recordings of the open room, again whenever a day
+		/// button shows another date.
+		/// </summary>
+		private void VideoDay_Loaded(object sender, RoutedEventArgs e)
+		{
+			FrameworkElement day = (FrameworkElement)sender;
+			day.DataContextChanged -= VideoDay_DataContextChanged;
+			day.DataContextChanged += VideoDay_DataContextChanged;
+			VideoDay_DataContextChanged(day, default(DependencyPropertyChangedEventArgs));
+		}
+
+		private void VideoDay_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
+		{
+			System.Windows.Controls.Primitives.CalendarDayButton day = (System.Windows.Controls.Primitives.CalendarDayButton)sender;
+			day.ClearValue(Control.BackgroundProperty);
+			if (day.DataContext is DateTime)
+			{
+				AppHelper.Instance.VideoManagerViewModel.VideoDetailManager.DateLoad.Execute(day);
+			}
 		}
 
 		private void Button_Click_4(object sender, RoutedEventArgs e)

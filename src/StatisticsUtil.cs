@@ -196,8 +196,18 @@ namespace VODRecorder2
             }
         }
 
+        /// <summary>
+        /// Ends the event threads still sending, so none keeps the closed program alive.
+        /// </summary>
         public static void KillThread() {
-
+            foreach (Thread t in ThreadList.ToList())
+            {
+                if (t.IsAlive)
+                {
+                    t.Abort();
+                }
+            }
+            ThreadList.Clear();
         }
         
     }

@@ -118,23 +118,22 @@ namespace VODRecorder2.Core
             if (REC_SAVE_PATH == path)
                 return;
 
-            var l = Utils.GetHardDiskFreeSpace(REC_SAVE_PATH);
+            // The new folder's drive is measured, and warned about, before the change is saved.
+            var l = Utils.GetHardDiskFreeSpace(path);
             if (l < MinAvailableSpace)
             {
-                MainViewModel.AvailableSpace = Utils.GetHardDiskFreeSpace(REC_SAVE_PATH);
+                MainViewModel.AvailableSpace = l;
                 AlertDialog.Show(1, Utils.GetErrorStr(1003));
             }
             else if (l < SafeAvailableSpace)
             {
-                MainViewModel.AvailableSpace = Utils.GetHardDiskFreeSpace(REC_SAVE_PATH);
+                MainViewModel.AvailableSpace = l;
                 AlertDialog.Show(1, Utils.GetErrorStr(1002));
             }
 
             DBHelper.Instance().UpdateUser_RecPath(null, path);
             REC_SAVE_PATH = path;
             MainViewModel.RecPath = path;
-            // The earlier value is overwritten here with the same reading, so the displayed space
-            // always ends as l.
             MainViewModel.AvailableSpace = l;
         }
 

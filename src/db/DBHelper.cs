@@ -683,17 +683,21 @@ namespace VODRecorder2.db
         }
 
         /// <summary>
-        /// Groups by the full start timestamp, so two clips on the same day still yield two
-        /// identical "yyyy-MM-dd" entries.
+        /// The days clips were made on, newest first, each once, as "yyyy-MM-dd"; the clip list
+        /// filters on ClipDate by these days.
         /// </summary>
         public List<String> QueryClipVideoStartDate()
         {
             List<String> times = new List<String>();
-            string sql = $"select RecordStart from {TABLE_CLIPVIDEO} group by RecordStart order by RecordStart desc ";
+            string sql = $"select ClipDate from {TABLE_CLIPVIDEO} order by ClipDate desc ";
             DbDataReader reader = ExecuteReader(LocalDbConnectionString, sql);
             while (reader.Read())
             {
-                times.Add(DateTime.Parse($"{reader["RecordStart"]}").ToString("yyyy-MM-dd"));
+                string day = DateTime.Parse($"{reader["ClipDate"]}").ToString("yyyy-MM-dd");
+                if (!times.Contains(day))
+                {
+                    times.Add(day);
+                }
             }
             reader.Close();
             return times;

@@ -178,7 +178,7 @@ namespace Server
 
         #region passport and version
         /// <summary>
-        /// Without an account name, a form asking for one; with it, a redirect back to the
+        /// Without an account name, a form asking for one; with it, a page that goes back to the
         /// program's OAUTH_URL/pmftool address carrying new tokens.
         /// </summary>
         private object Authorize(HttpListenerContext c)
@@ -189,8 +189,9 @@ namespace Server
                 return "<html><body><form method=\"get\" action=\"authorize\">账号 <input name=\"uid\"/> <input type=\"submit\" value=\"登录\"/></form></body></html>";
             }
             var tokens = Issue(user);
-            c.Response.Redirect($"{settings["OAUTH_URL"]}/pmftool?access_token={tokens["access_token"]}&refresh_token={tokens["refresh_token"]}&unionid={HttpUtility.UrlEncode("u" + user)}&uid={HttpUtility.UrlEncode(user)}");
-            return null;
+            string back = $"{settings["OAUTH_URL"]}/pmftool?access_token={tokens["access_token"]}&refresh_token={tokens["refresh_token"]}&unionid={HttpUtility.UrlEncode("u" + user)}&uid={HttpUtility.UrlEncode(user)}";
+            // The browser is sent on by the page itself, so the program sees the navigation.
+            return $"<html><head><meta http-equiv=\"refresh\" content=\"0;url={back}\"/></head><body><a href=\"{back}\">继续</a></body></html>";
         }
 
         /// <summary>
