@@ -163,7 +163,6 @@ namespace LiveStream
             }
             catch (Exception e)
             {
-                CloseFile();
                 if (!token.IsCancellationRequested)
                 {
                     Recording = false;
@@ -230,7 +229,8 @@ namespace LiveStream
         }
 
         /// <summary>
-        /// Ends the download, closes the open file, and raises Stopped and OnStopped.
+        /// Ends the download, waits for the worker to close the open file, and raises Stopped and
+        /// OnStopped.
         /// </summary>
         public void Stop()
         {
@@ -248,7 +248,6 @@ namespace LiveStream
             catch (AggregateException)
             {
             }
-            CloseFile();
             Recording = false;
             Raise(() => events.OnStatusChanged(this, RoomStatus.Stopped));
             Raise(() => events.OnStopped(this));
