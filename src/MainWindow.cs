@@ -373,6 +373,8 @@ namespace VODRecorder2
 			ClipVideoAnchorSearchBox.Text = "";
 			ClipTypeCombox.SelectedIndex = 0;
 			ClipDateComboBox.SelectedIndex = 0;
+			// The combos may already be at 0, so no SelectionChanged reloads the list.
+			RefreshClipData();
 		}
 
 		private async void ClipDateComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
