@@ -48,7 +48,6 @@ namespace VODRecorder2.Tests
             Assert.True(await Utils.CommitClip(user.uid, clip, "我的片段", reports));
             var done = reports.All.Last();
             Assert.Equal(Utils.CommitClipProgressData.Done, done.Status);
-            Assert.Equal(Utils.CommitClipProgressData.Done, done.Status);
             Assert.Equal("我的片段", done.title);
             Assert.Contains(reports.All, r => r.Status == Utils.CommitClipProgressData.ClipUploading);
             Assert.Contains(reports.All, r => r.Status == Utils.CommitClipProgressData.ScreenshotUploding);

@@ -36,19 +36,14 @@ namespace Server
         private readonly Dictionary<string, List<KeyValuePair<DateTime, string>>> chat = new Dictionary<string, List<KeyValuePair<DateTime, string>>>();
 
         /// <summary>
-        /// Every statistics event received, as its query.
-        /// </summary>
-        public List<NameValueCollection> Statistics { get; } = new List<NameValueCollection>();
-
-        /// <summary>
         /// Length of one live period of a room, in seconds.
         /// </summary>
-        public int StreamSeconds { get; set; } = 60;
+        private const int StreamSeconds = 60;
 
         /// <summary>
         /// The newest client version; never newer than the build, so no update starts.
         /// </summary>
-        public string ClientVersion { get; set; } = "1.0";
+        private const string ClientVersion = "1.0";
 
         public StandInServer(NameValueCollection settings)
         {
@@ -69,7 +64,8 @@ namespace Server
             Route(settings["PUT_VIDEO_URL"], PutVideo);
             Route(settings["GET_VIDEO_URL"], GetVideos);
             Route(settings["GET_UPLOADER_VIDEO_MONTH_LIST"], GetVideoMonths);
-            Route(settings["STATISTICS_URL"], Statistic);
+            // Statistics events are only acknowledged; Handle logs each one.
+            Route(settings["STATISTICS_URL"], c => Ok(""));
             Route(roomInfo + "/" + settings["GET_ROOMINFO_METHOD"], RoomInfo);
             Route(roomInfo + "/live", Live);
         }
@@ -390,13 +386,6 @@ namespace Server
             lock (sync)
                 return Ok(VideosOf(Query(c)["userId"]).GroupBy(v => v["record_time"].Substring(0, 7)).OrderByDescending(g => g.Key)
                     .Select(g => new Dictionary<string, string> { ["vmonth"] = g.Key, ["vcount"] = g.Count().ToString() }).ToList());
-        }
-
-        private object Statistic(HttpListenerContext c)
-        {
-            lock (sync)
-                Statistics.Add(Query(c));
-            return Ok("");
         }
         #endregion
 
