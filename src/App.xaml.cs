@@ -63,7 +63,7 @@ namespace VODRecorder2
                         if (ConvertQueue.Count > 0)
                         {
                             // Counts the item as in conversion from before Take until it is
-                            // finished.
+                            // finished or has failed.
                             ConvertMp4Count++;
                             var video = ConvertQueue.Take();
                             if (video == null)
@@ -82,7 +82,6 @@ namespace VODRecorder2
 
                             if (tsPath.Length == 0)
                             {
-                                ConvertMp4Count--;
                                 File.Delete(tsPath.FullName);
                                 throw new Exception("ts file is zero bytes!");
                             }
@@ -107,9 +106,8 @@ namespace VODRecorder2
                      
                             var mp4Path = new FileInfo(video.RecordPath);
                             FFmpegProcess process = new FFmpegProcess();
-                            process.Options.Timeout = new TimeSpan(0, 1, 0);
-                            // Streams are copied without re-encoding, so this is a remux; the
-                            // process is limited to one minute.
+                            // Streams are copied without re-encoding, so this is a remux; it runs
+                            // to its end however long the recording is.
                             process.RunFFmpeg(string.Format("-i \"{0}\" -c:v copy -c:a copy -f mp4 \"{1}\"", tsPath, mp4Path));
                             if (!mp4Path.Exists)
                             {
@@ -154,7 +152,10 @@ namespace VODRecorder2
                     }
                     catch (Exception ex)
                     {
-                        ex.ToString();
+                        // A failed item is no longer in conversion; a non-empty .ts stays and the
+                        // user is told.
+                        ConvertMp4Count--;
+                        Dispatcher.BeginInvoke(new Action(() => AlertDialog.Show(2, "视频转换失败: " + ex.Message)));
                         await Task.Delay(new TimeSpan(0, 0, 1));
                     }
                 }

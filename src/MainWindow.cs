@@ -582,7 +582,7 @@ namespace VODRecorder2
 					if ((decimal)AppHelper.Instance.MainViewModel.AvailableSpace < AppHelper.Instance.MinAvailableSpace)
 					{
 						IEnumerable<RecordingTask> runnings =
-							from item in TaskList
+							from item in TaskList.ToList()
 							where item.TaskStatus == TaskStatus.Running
 							select item;
 						if (Enumerable.Count<RecordingTask>(runnings) > 0)
@@ -625,8 +625,9 @@ namespace VODRecorder2
 		private void DownlaodTask(object sender, EventArgs e)
 		{
 			CheckAvailableSpace();
+			// A copy of the list is read, since the UI thread may add or delete a task meanwhile.
 			IEnumerable<RecordingTask> runnings =
-				from item in TaskList
+				from item in TaskList.ToList()
 				where item.TaskStatus == TaskStatus.Running
 				select item;
 			string netSpeed = "0KB";

@@ -84,10 +84,13 @@ namespace VODRecorder2
 
         public void Start(RecordingTask task)
         {
+            // AddRoom creates no recorder for a URL that matched no platform.
+            if (!roomRecorders.ContainsKey(task.Url))
+            {
+                return;
+            }
             if (AppHelper.Instance.CurrentUser != null)
             {
-                // The indexer throws KeyNotFoundException if AddRoom never created a recorder for
-                // this URL, for example when no platform matched.
                 if (roomRecorders[task.Url].BaseInfo != null)
                 {
                     StatisticsUtil.RecordStart(AppHelper.Instance.CurrentUser.uid, roomRecorders[task.Url].PlatformID,roomRecorders[task.Url].BaseInfo.room_id);
@@ -331,7 +334,10 @@ namespace VODRecorder2
                 // the finally block.
                 if (fileStream.Length == 0)
                 {
-                    this.TaskList.Where(t => t.Url == EventRoom.Url).First().Count -= 1;
+                    // The task may have been removed while the segment was written.
+                    var emptyTask = this.TaskList.FirstOrDefault(t => t.Url == EventRoom.Url);
+                    if (emptyTask != null)
+                        emptyTask.Count -= 1;
                 }
                 fileStream.Flush();
                 fileStream.Dispose();

@@ -64,6 +64,12 @@ namespace VODRecorder2.Tests
                 cmd.ExecuteNonQuery();
             }
 
+            // An upgrade step that fails is reported, and the database keeps its old version.
+            Scalar("CREATE TRIGGER hold BEFORE UPDATE ON TABLE_RECORDVIDEO BEGIN SELECT RAISE(ABORT, 'held'); END");
+            Assert.Throws<SQLiteException>(() => DBHelper.Instance());
+            Assert.Equal(1L, Convert.ToInt64(Scalar("select VERSION from TABLE_CONFIG")));
+            Scalar("DROP TRIGGER hold");
+
             DBHelper.Instance();
 
             Assert.Equal("2019-03-05 14:20:00", Scalar("select RecordStart from TABLE_RECORDVIDEO"));

@@ -50,7 +50,7 @@ namespace VODRecorder2.Tests
         }
 
         [Fact]
-        public void RoomTheServiceDoesNotKnowTurnsTheTaskToError()
+        public void RoomsThatCannotBeRecordedAreMarkedAndNeverStart()
         {
             TestEnvironment.SignIn();
             var tasks = new ObservableCollection<RecordingTask>();
@@ -61,6 +61,13 @@ namespace VODRecorder2.Tests
             TestEnvironment.WaitFor(() => task.TaskStatus == TaskStatus.Error);
             Assert.Equal("获取失败", task.Title);
             recorder.RemoveRoom(task.Url);
+
+            // A URL of no known platform gets no recorder, and starting it does nothing.
+            var unknown = new RecordingTask("https://example.com/live/1");
+            tasks.Add(unknown);
+            Assert.Equal("输入的链接暂时没有提供直播录像.", unknown.Title);
+            recorder.Start(unknown);
+            Assert.False(recorder.GetRecording());
         }
     }
 }

@@ -23,7 +23,7 @@ namespace VODRecorder2.Tests
         private static Process server;
         private static readonly List<string> Log = new List<string>();
 
-        public static string DbPath => Path.Combine(Directory.GetCurrentDirectory(), "app.db");
+        public static string DbPath => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "app.db");
 
         /// <summary>
         /// Settings, database and AppHelper, as the program starts them.

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Data.SQLite;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -20,10 +21,10 @@ namespace VODRecorder2.db
     public class DBHelper
     {
         /// <summary>
-        /// The file lives in the process working directory, not the executable folder, so launching
-        /// from another directory creates or opens a different database.
+        /// The file lives in the executable folder, so launching from another working directory
+        /// opens the same database.
         /// </summary>
-        static String dbpath = Directory.GetCurrentDirectory()+"/app.db";
+        static String dbpath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "app.db");
         /// <summary>
         /// UseUTF16Encoding applies only when a new file is created; an existing file keeps
         /// whatever encoding it was made with.
@@ -48,8 +49,8 @@ namespace VODRecorder2.db
         private const int DB_VER_2 = 2;
 
         /// <summary>
-        /// Any exception during file creation or schema upgrade is swallowed, so the instance may
-        /// still be returned over a missing or half-built schema.
+        /// Any exception during file creation or schema upgrade is passed on, so no instance is
+        /// returned over a missing or half-built schema.
         /// </summary>
         private DBHelper()
         {
@@ -70,9 +71,9 @@ namespace VODRecorder2.db
                     UpdateTable();
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
-               
+                throw;
             }
         }
 
@@ -108,8 +109,8 @@ namespace VODRecorder2.db
 
             String configTable = $"CREATE TABLE IF NOT EXISTS {TABLE_CONFIG} (Id INTEGER  PRIMARY KEY AUTOINCREMENT ,VERSION INTEGER DEFAULT(1) , UserInfo TEXT ,RecPath Text)";
 
-            // Url is UNIQUE, so SaveTaskUrl on a duplicate makes the insert fail; the failure is
-            // rolled back and silently ignored.
+            // Url is UNIQUE, so SaveTaskUrl on a duplicate makes the insert fail; SaveTaskUrl
+            // ignores that failure.
             String taskTable = $"CREATE TABLE IF NOT EXISTS {TABLE_TASK} (Id INTEGER  PRIMARY KEY AUTOINCREMENT,Url TEXT UNIQUE)";            
 
             ExecuteNonQuery(LocalDbConnectionString, sql);
@@ -208,8 +209,7 @@ namespace VODRecorder2.db
 
             }
            
-            // Always stamped after the switch, so the version reads 2 even if a migration step
-            // failed partway.
+            // Stamped only after the switch, since a failed migration step throws before this.
             UpdateDBVersion(DB_CURRENT_VER);
         }
 
@@ -223,8 +223,7 @@ namespace VODRecorder2.db
         /// <param name="parameters">命令参数</param>
         private long ExecuteNonQuery(string connectionString, string sql, params SQLiteParameter[] parameters)
         {
-            // Returns 0 on failure or when nothing was inserted, because errors are caught and
-            // rolled back rather than thrown.
+            // Returns 0 when nothing was inserted; an error is rolled back and thrown.
             long id = 0;
             if (connectionString == null || connectionString.Length == 0)
             {
@@ -248,9 +247,10 @@ namespace VODRecorder2.db
                     // the whole batch.
                     trans.Commit();
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     trans.Rollback();
+                    throw;
                 }
             }
             return id;
@@ -296,8 +296,7 @@ namespace VODRecorder2.db
 
 
         /// <summary>
-        /// Returns null when the connection or query fails; callers that read from it without
-        /// checking will throw NullReferenceException.
+        /// Throws when the connection or query fails, after closing the connection.
         /// </summary>
         private DbDataReader ExecuteReader(string connectionString, string sql)
         {
@@ -317,9 +316,10 @@ namespace VODRecorder2.db
                 // must close or dispose the reader or the connection stays open.
                 returnReader = cmd.ExecuteReader(CommandBehavior.CloseConnection);
             }
-            catch(Exception e)
+            catch(Exception)
             {
-
+                conn?.Dispose();
+                throw;
             }
             return returnReader;
         }
@@ -443,10 +443,9 @@ namespace VODRecorder2.db
                         }
                         else
                         {
-                            // Other values are written with their culture-dependent ToString, so a
-                            // decimal-comma culture turns 1.5 into "1,5" and breaks the column
-                            // list.
-                            sql.Append(p.GetValue(t));
+                            // Other values are written culture-invariant, so 1.5 stays "1.5" and
+                            // does not break the column list.
+                            sql.Append(Convert.ToString(p.GetValue(t), CultureInfo.InvariantCulture));
                         }
                     }
                     sql.Append(",");
@@ -463,9 +462,8 @@ namespace VODRecorder2.db
 
 
         /// <summary>
-        /// Relies on the reader exposing column names even when the table is empty; throws
-        /// NullReferenceException if the table does not exist, because ExecuteReader then returns
-        /// null.
+        /// Relies on the reader exposing column names even when the table is empty; throws the
+        /// query's error if the table does not exist.
         /// </summary>
         private List<string> QueryColunms(String tableName)
         {
@@ -645,7 +643,7 @@ namespace VODRecorder2.db
                         }
                         else
                         {
-                            command.Append(p.GetValue(t));
+                            command.Append(Convert.ToString(p.GetValue(t), CultureInfo.InvariantCulture));
                         }
                         
                     }
@@ -939,7 +937,7 @@ namespace VODRecorder2.db
 
         /// <summary>
         /// A null argument leaves that column unchanged; with both null the SET clause is empty and
-        /// the statement fails silently.
+        /// the statement throws.
         /// </summary>
         public void UpdateUser_RecPath(string user,string path)
         {
@@ -1000,7 +998,14 @@ namespace VODRecorder2.db
         public void SaveTaskUrl(string url)
         {
             string sql = $"INSERT INTO {TABLE_TASK} (Url) VALUES (@url)";
-            ExecuteNonQuery(LocalDbConnectionString, sql, new SQLiteParameter("@url", url ?? ""));
+            try
+            {
+                ExecuteNonQuery(LocalDbConnectionString, sql, new SQLiteParameter("@url", url ?? ""));
+            }
+            // A URL saved before stays saved once; the start saves every restored task again.
+            catch (SQLiteException e) when (e.ResultCode == SQLiteErrorCode.Constraint)
+            {
+            }
         }
 
 
