@@ -219,7 +219,7 @@ namespace VODRecorder2
                     switch (info)
                     {
                         case CutProgressData.InputNotFound:
-                            CutButtonImg.Source= (ImageSource)this.Resources["CuttingImageSource"];
+                            CutButtonImg.Source= (ImageSource)this.Resources["CutImageSource"];
                             Status = FormStatus.Idle;
                             data.CuttingProgress = 100f;
                             CutResultLabel.Content = "失败";
@@ -569,7 +569,7 @@ namespace VODRecorder2
                                     c.Title = data.title;
                                     c.UploadDate = DateTime.Now;
 
-                                    if (AppHelper.Instance.CurrentUser.uid != null)
+                                    if (AppHelper.Instance.CurrentUser?.uid != null)
                                     {
                                         StatisticsUtil.UploadVideo(AppHelper.Instance.CurrentUser.uid, c.Md5);
                                     }

@@ -38,8 +38,8 @@ namespace VODRecorder2
         private void MediaPlayer_EndReached(object sender, Vlc.DotNet.Core.VlcMediaPlayerEndReachedEventArgs e)
         {
             // Restarts the same file each time the end is reached, which is what makes the preview
-            // loop.
-            myPlayer.MediaPlayer.Play(new System.IO.FileInfo(VideoPath));
+            // loop. Play is queued through the dispatcher, off the player's own event thread.
+            Dispatcher.InvokeAsync(() => myPlayer.MediaPlayer.Play(new System.IO.FileInfo(VideoPath)));
         }
 
         private void MediaPlayer_VlcLibDirectoryNeeded(

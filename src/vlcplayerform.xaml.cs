@@ -458,6 +458,12 @@ namespace VODRecorder2
 
         private async void CutButton_Click(object sender, RoutedEventArgs e)
         {
+            // The button can be enabled again while a cut or an upload runs; a click then does
+            // nothing.
+            if (Status != FormStatus.Idle)
+            {
+                return;
+            }
             // The limit is 6,000,000,000 ticks (10 minutes). A range of exactly 10 minutes is
             // still accepted.
             if ((Data.EndTick - Data.StartTick) > (10 * 60 * TimeSpan.TicksPerSecond))
@@ -849,7 +855,7 @@ namespace VODRecorder2
                                 resultVideo.UploadStatus = UploadStatus.Uploaded;
                                 resultVideo.Title = data.title;
                                 resultVideo.UploadDate = DateTime.Now;
-                                if (AppHelper.Instance.CurrentUser.uid != null)
+                                if (AppHelper.Instance.CurrentUser?.uid != null)
                                 {
                                     StatisticsUtil.UploadVideo(AppHelper.Instance.CurrentUser.uid, resultVideo.Md5);
                                 }

@@ -27,6 +27,7 @@ namespace VODRecorder2.Controls
           {
               MediaControl mc = (MediaControl)sender;
               mc.MediaTimeline.Source = e.NewValue as Uri;
+              mc.CurrentStoryboard.Stop();
               mc.MediaState = MediaState.Stop;
 
               if (mc.AutoPlay)
@@ -234,7 +235,7 @@ namespace VODRecorder2.Controls
 
         private void MediaPlayer_MediaOpened(object sender, RoutedEventArgs e)
         {
-            // Streams without a known duration keep the 100-tick placeholder and load no comments.
+            // Streams without a known duration keep the 100-tick placeholder and show no comments.
             if (MediaPlayer.NaturalDuration.HasTimeSpan)
             {
                 TimeSpan span = MediaPlayer.NaturalDuration.TimeSpan;
@@ -250,6 +251,9 @@ namespace VODRecorder2.Controls
             {
                 MediaTime = "0:00:00";
                 MediaTicks = 100;
+                BarrageLabels = null;
+                InView = null;
+                BarrageCanvas.Children.Clear();
             }
 
             DisplayTime = $"{PlayTime}/{MediaTime}";
@@ -280,14 +284,14 @@ namespace VODRecorder2.Controls
             if (MediaState == MediaState.Pause)
             {
                 // While paused, a seek alone would leave a stale frame. Resuming for 200 ms and
-                // then pausing again shows the frame at the new position.
+                // then pausing again shows the frame at the new position, unless Play came first.
                 CurrentStoryboard.Seek(ts);
                 CurrentStoryboard.Resume();
 
                 Task.Run(async () =>
                 {
                     await Task.Delay(200);
-                    Dispatcher.Invoke(() => CurrentStoryboard.Pause());
+                    Dispatcher.Invoke(() => { if (MediaState == MediaState.Pause) CurrentStoryboard.Pause(); });
                 });
             }
             else
@@ -346,6 +350,10 @@ namespace VODRecorder2.Controls
         {
             if (MediaState == MediaState.Stop) return;
             CurrentStoryboard.Stop();
+            // Comments in flight stop and leave the picture with the video.
+            BarrageStoryboards?.ForEach(p => p.Stop());
+            BarrageStoryboards?.Clear();
+            BarrageCanvas.Children.Clear();
             MediaState = MediaState.Stop;
             Reset();
         }

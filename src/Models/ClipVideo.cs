@@ -23,11 +23,11 @@ namespace VODRecorder2.Models
 
         }
         /// <summary>
-        /// Starts as Uploaded, not NotUploaded. RecordPath, TotalSize, Duration, Md5 and VideoId
-        /// are not copied from the recording.
+        /// Starts as NotUploaded. RecordPath, TotalSize, Duration, Md5 and VideoId are not copied
+        /// from the recording.
         /// </summary>
         public ClipVideo(RecordVideo record) {
-            UploadStatus = UploadStatus.Uploaded;
+            UploadStatus = UploadStatus.NotUploaded;
             UploadDate = null;
 
 
@@ -173,12 +173,15 @@ namespace VODRecorder2.Models
                         else
                             uploadProgressContent = "正在上传.";
                         break;
-                    // Failure, done and already-uploaded states all show the same three-dot text
-                    // as the default branch.
                     case Utils.CommitClipProgressData.FileNotFound: case Utils.CommitClipProgressData.ClipUploadFailed: case Utils.CommitClipProgressData.ScreenshotNotFound:
                     case Utils.CommitClipProgressData.ScreenshotUploadFailed: case Utils.CommitClipProgressData.CommitFailed:
-                    case Utils.CommitClipProgressData.Done: case Utils.CommitClipProgressData.AlreadyUploaded:
-                        uploadProgressContent = "正在上传...";
+                        uploadProgressContent = "上传失败";
+                        break;
+                    case Utils.CommitClipProgressData.Done:
+                        uploadProgressContent = "上传完成";
+                        break;
+                    case Utils.CommitClipProgressData.AlreadyUploaded:
+                        uploadProgressContent = "视频已经上传过";
                         break;
                     default:
                         uploadProgressContent = "正在上传...";
