@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -15,10 +16,12 @@ namespace VODRecorder2.Tests
         {
             TestEnvironment.Start();
             var db = DBHelper.Instance();
+            var saved = new List<long>();
             foreach (var made in new[] { new DateTime(2025, 5, 1, 9, 0, 0), new DateTime(2025, 5, 1, 18, 0, 0), new DateTime(2025, 5, 3, 9, 0, 0) })
             {
                 var clip = new ClipVideo { Anchor = "clip-day", RecordStart = new DateTime(2025, 4, 30), ClipDate = made };
                 db.SaveData(ref clip, DBHelper.TABLE_CLIPVIDEO);
+                saved.Add(clip.Id);
             }
 
             var days = db.QueryClipVideoStartDate();
@@ -32,6 +35,7 @@ namespace VODRecorder2.Tests
                 var clips = db.QueryDatas<ClipVideo>(DBHelper.TABLE_CLIPVIDEO, $"WHERE ClipDate like '%{day}%' AND  Anchor like '%clip-day%' ORDER BY ClipDate DESC");
                 Assert.Equal(day == "2025-05-01" ? 2 : 1, clips.Count);
             }
+            saved.ForEach(id => db.DeleteDataById(id, DBHelper.TABLE_CLIPVIDEO));
         }
 
         [Fact]

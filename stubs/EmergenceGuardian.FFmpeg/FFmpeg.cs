@@ -6,7 +6,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Text;
-using EmergenceGuardian.FFmpeg.Options;
 
 namespace EmergenceGuardian.FFmpeg
 {
@@ -26,23 +25,20 @@ namespace EmergenceGuardian.FFmpeg
 
     public class FFmpegProcess
     {
-        public ProcessOptions Options { get; } = new ProcessOptions();
-
         /// <summary>
         /// Raised for each line ffmpeg writes while it runs.
         /// </summary>
         public event DataReceivedEventHandler DataReceived;
 
         /// <summary>
-        /// Runs ffmpeg with the given arguments and returns when it ends, or kills it once
-        /// Options.Timeout has passed.
+        /// Runs ffmpeg with the given arguments and returns when it ends.
         /// </summary>
         public void RunFFmpeg(string arguments)
         {
-            Run(FFmpegConfig.Resolve(FFmpegConfig.FFmpegPath, "ffmpeg"), "-nostdin " + arguments, Options.Timeout, DataReceived);
+            Run(FFmpegConfig.Resolve(FFmpegConfig.FFmpegPath, "ffmpeg"), "-nostdin " + arguments, DataReceived);
         }
 
-        internal static string Run(string program, string arguments, TimeSpan timeout, DataReceivedEventHandler handler)
+        internal static string Run(string program, string arguments, DataReceivedEventHandler handler)
         {
             var output = new StringBuilder();
             using (var process = new Process())
@@ -67,13 +63,6 @@ namespace EmergenceGuardian.FFmpeg
                 process.Start();
                 process.BeginOutputReadLine();
                 process.BeginErrorReadLine();
-                if (timeout > TimeSpan.Zero)
-                {
-                    if (!process.WaitForExit((int)timeout.TotalMilliseconds))
-                    {
-                        process.Kill();
-                    }
-                }
                 process.WaitForExit();
             }
             return output.ToString();
@@ -125,18 +114,17 @@ namespace EmergenceGuardian.FFmpeg
 
         private static string Probe(string arguments, DataReceivedEventHandler handler)
         {
-            return FFmpegProcess.Run(FFmpegConfig.Resolve(FFmpegConfig.FFprobePath, "ffprobe"), arguments, TimeSpan.Zero, handler);
+            return FFmpegProcess.Run(FFmpegConfig.Resolve(FFmpegConfig.FFprobePath, "ffprobe"), arguments, handler);
         }
     }
 }
 
 namespace EmergenceGuardian.FFmpeg.Options
 {
+    /// <summary>
+    /// The older clip editor imports this namespace; no member of it is called.
+    /// </summary>
     public class ProcessOptions
     {
-        /// <summary>
-        /// Zero waits for the end however long it takes.
-        /// </summary>
-        public TimeSpan Timeout { get; set; }
     }
 }
