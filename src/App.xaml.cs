@@ -95,13 +95,13 @@ namespace VODRecorder2
                             }
                             else
                             {
-                                var ss = AppHelper.Instance.GetFilePath(video.PlatformId, video.Anchor);
-                                if (!Directory.Exists(ss))
+                                var anchorFolder = AppHelper.Instance.GetFilePath(video.PlatformId, video.Anchor);
+                                if (!Directory.Exists(anchorFolder))
                                 {
-                                    Directory.CreateDirectory(ss);
+                                    Directory.CreateDirectory(anchorFolder);
                                 }
 
-                                video.RecordPath = Path.Combine(ss, filename + ".mp4");
+                                video.RecordPath = Path.Combine(anchorFolder, filename + ".mp4");
                             }
                      
                             var mp4Path = new FileInfo(video.RecordPath);
@@ -138,7 +138,7 @@ namespace VODRecorder2
                             {
                                 if (AppHelper.Instance.VideoManagerViewModel != null)
                                 {
-                                    AppHelper.Instance.VideoManagerViewModel.Refsh();
+                                    AppHelper.Instance.VideoManagerViewModel.Refresh();
                                 }
                             }
                             await Task.Delay(new TimeSpan(0, 0, 1));
@@ -195,12 +195,12 @@ namespace VODRecorder2
                 {
                     var urlData = await client.GetAsync(ConfigurationManager.AppSettings["OAUTH_URL"] + Utils.PMF_TOOL_VER);
                     var t = await urlData.Content.ReadAsStringAsync();
-                    Dictionary<string, string> list = JsonConvert.DeserializeObject<Dictionary<string, string>>(t);
+                    Dictionary<string, string> reply = JsonConvert.DeserializeObject<Dictionary<string, string>>(t);
                     // Only code "100" yields a version; any other reply returns null and no update
                     // starts.
-                    if (list.ContainsKey("code") && list["code"] == "100")
+                    if (reply.ContainsKey("code") && reply["code"] == "100")
                     {
-                        return list["data"];
+                        return reply["data"];
                     }
                     return null;
                 }

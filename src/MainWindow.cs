@@ -53,7 +53,7 @@ namespace VODRecorder2
 			// The two timers are local variables with no other reference kept, and they run for as
 			// long as the window does. Their handlers update the view model from a non-UI thread.
 			System.Timers.Timer downloadTimer = new System.Timers.Timer();
-			downloadTimer.Elapsed += new ElapsedEventHandler(DownlaodTask);
+			downloadTimer.Elapsed += new ElapsedEventHandler(DownloadTask);
 			downloadTimer.Interval = 1000d;
 			downloadTimer.Enabled = true;
 			System.Timers.Timer uploadTimer = new System.Timers.Timer();
@@ -119,20 +119,20 @@ namespace VODRecorder2
 		/// Throws, and then shows, an error when no platform host appears in the URL or the URL is
 		/// not an http(s) link.
 		/// </summary>
-		private void CheckRoomInfoAsync(string url)
+		private void CheckRoomInfo(string url)
 		{
 			try
 			{
 				string roomUrl = url;
-				IEnumerable<PlatformData> roomParsers =
+				IEnumerable<PlatformData> matchedPlatforms =
 					from item in new PlatformList()
 					where roomUrl.IndexOf(item.Host) >= 0
 					select item;
-				if (roomParsers.Count<PlatformData>() == 0)
+				if (matchedPlatforms.Count() == 0)
 				{
 					throw new Exception("输入的链接暂时没有提供直播录像.");
 				}
-				int roomParserId = roomParsers.ElementAt<PlatformData>(0).Id;
+				int roomParserId = matchedPlatforms.ElementAt(0).Id;
 				if (!(new Regex("(http|https):\\/\\/[\\w\\-_]+(\\.[\\w\\-_]+)+([\\w\\-\\.,@?^=%&amp;:/~\\+#]*[\\w\\-\\@?^=%&amp;/~\\+#])?", RegexOptions.None)).IsMatch(roomUrl))
 				{
 					throw new Exception("输入的链接格式不正确.");
@@ -250,7 +250,7 @@ namespace VODRecorder2
 		{
 			if ((await AppHelper.Instance.CheckUserAsync()))
 			{
-				List<ClipVideoUploadDate> dataList = await Utils.GetClipVideoUploadDateAsyn(AppHelper.Instance.CurrentUser.uid);
+				List<ClipVideoUploadDate> dataList = await Utils.GetClipVideoUploadDateAsync(AppHelper.Instance.CurrentUser.uid);
 				dataList.Insert(0, new ClipVideoUploadDate("所有时间", "0"));
 				ClipDateComboBox.ItemsSource = dataList;
 				if (ClipDateComboBox.Items.Count > 0)
@@ -266,7 +266,7 @@ namespace VODRecorder2
 			{
 				ClipVideoListView.ItemsSource = new List<UploadedVideo>();
 				string anchor = ClipVideoAnchorSearchBox.Text;
-				List<UploadedVideo> res = await Utils.GetUploadedVideoListAsyn(AppHelper.Instance.CurrentUser.uid, (ClipDateComboBox.SelectedIndex >= 1) ? ClipDateComboBox.SelectedValue.ToString() : "", (anchor.Trim().Length >= 1) ? anchor : "");
+				List<UploadedVideo> res = await Utils.GetUploadedVideoListAsync(AppHelper.Instance.CurrentUser.uid, (ClipDateComboBox.SelectedIndex >= 1) ? ClipDateComboBox.SelectedValue.ToString() : "", (anchor.Trim().Length >= 1) ? anchor : "");
 				// The upload type may have been switched while the request was in flight. The
 				// result is shown only if the uploaded-video view is still selected.
 				if (ClipTypeCombox.SelectedIndex == 1)
@@ -622,7 +622,7 @@ namespace VODRecorder2
 		/// was last running. With no task running, the byte count and tick count reset, so the next
 		/// session starts from zero.
 		/// </summary>
-		private void DownlaodTask(object sender, EventArgs e)
+		private void DownloadTask(object sender, EventArgs e)
 		{
 			CheckAvailableSpace();
 			// A copy of the list is read, since the UI thread may add or delete a task meanwhile.
@@ -666,7 +666,7 @@ namespace VODRecorder2
 		{
 			if (urlList.Count > 0)
 			{
-				PlatformList roomParsers = new PlatformList();
+				PlatformList platformList = new PlatformList();
 				foreach (string url in urlList)
 				{
 					if (Enumerable.Count<RecordingTask>(from item in TaskList
@@ -678,13 +678,13 @@ namespace VODRecorder2
 						{
 							Checked = RecCheckBox.IsChecked.Value
 						};
-						IEnumerable<PlatformData> roomParsers2 =
-							from item in roomParsers
+						IEnumerable<PlatformData> matchedPlatforms =
+							from item in platformList
 							where url.IndexOf(item.Host) >= 0
 							select item;
-						if (Enumerable.Count<PlatformData>(roomParsers2) > 0)
+						if (Enumerable.Count<PlatformData>(matchedPlatforms) > 0)
 						{
-							room.PlatformName = Enumerable.First<PlatformData>(roomParsers2).PlatformName;
+							room.PlatformName = Enumerable.First<PlatformData>(matchedPlatforms).PlatformName;
 							TaskList.Add(room);
 							Recorder.AddRoom(room);
 							DBHelper.Instance().SaveTaskUrl(url);
@@ -858,7 +858,7 @@ namespace VODRecorder2
 				switch (MainTabControl.SelectedIndex)
 				{
 				case 1:
-					AppHelper.Instance.VideoManagerViewModel.Refsh();
+					AppHelper.Instance.VideoManagerViewModel.Refresh();
 					break;
 				case 2:
 					RefreshClipData();

@@ -33,13 +33,13 @@ namespace VODRecorder2
             // kept.
             this.RoomUrlsArr = text.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries).ToList();
             List<string> arr = new List<string>();
-            List<string> flase = new List<string>();
+            List<string> rejected = new List<string>();
             foreach (string item in this.RoomUrlsArr)
             {
                 if (!CheckIsUrlFormat(item))
                 {
                     // Rejected entries are collected so a single warning covers all of them.
-                    flase.Add(item);
+                    rejected.Add(item);
                     continue;
                 }
                 if (CheckIsSupportPlatform(item))
@@ -57,11 +57,11 @@ namespace VODRecorder2
                     }
                 }
                 else {
-                    flase.Add(item);
+                    rejected.Add(item);
                     continue;
                 }
             }
-            if (flase.Count > 0) {
+            if (rejected.Count > 0) {
                 new AlertDialog(2, "很抱歉，输入的部分地址不符合规则或者客户端暂时不支持该地址") { Owner = this }.ShowDialog();
             }
             // RoomUrlsArr is reused as the result: after closing it holds only accepted addresses,

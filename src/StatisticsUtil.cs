@@ -31,7 +31,7 @@ namespace VODRecorder2
         }
 
         /// <summary>
-        /// Shared by every caller with no locking, so Statisitics is only safe when called from one
+        /// Shared by every caller with no locking, so Statistics is only safe when called from one
         /// thread.
         /// </summary>
         public static List<Thread> ThreadList { get; set; } = new List<Thread>();
@@ -49,13 +49,13 @@ namespace VODRecorder2
         public static void LoginIn(string uid)
         {
             Dictionary<string, object> dic = InitStatisticProperty(ActionEmun.LOGIN_IN, uid);
-            Statisitics(dic);
+            Statistics(dic);
         }
 
         public static void LoginOut(string uid)
         {
             Dictionary<string, object> dic = InitStatisticProperty(ActionEmun.LOGIN_OUT, uid);
-            Statisitics(dic);
+            Statistics(dic);
         }
 
         public static void RecordStart(string uid, int pid, long roomId)
@@ -63,7 +63,7 @@ namespace VODRecorder2
             Dictionary<string, object> dic = InitStatisticProperty(ActionEmun.RECORD_START, uid);
             dic["platform_id"] = pid;
             dic["room_id"] = roomId;
-            Statisitics(dic);
+            Statistics(dic);
         }
 
         public static void RecordEnd(string uid, int pid, long roomid, int fileCount)
@@ -72,7 +72,7 @@ namespace VODRecorder2
             dic["platform_id"] = pid;
             dic["room_id"] = roomid;
             dic["video_count"] = fileCount;
-            Statisitics(dic);
+            Statistics(dic);
         }
 
         public static void VideoCreate(string uid, int pid, long roomid, string guid)
@@ -81,7 +81,7 @@ namespace VODRecorder2
             dic["platform_id"] = pid;
             dic["room_id"] = roomid;
             dic["guid"] = guid;
-            Statisitics(dic);
+            Statistics(dic);
         }
 
         public static void VideoComplete(string uid, string guid, string md5, float recDuration, float videoDuration, long videoSize)
@@ -92,13 +92,13 @@ namespace VODRecorder2
             dic["guid"] = guid;
             dic["duration"] = videoDuration;
             dic["video_size"] = videoSize;
-            Statisitics(dic);
+            Statistics(dic);
         }
 
         public static void VideoDelete(string uid, string md5) {
             Dictionary<string, object> dic = InitStatisticProperty(ActionEmun.VIDEO_DELETE, uid);
             dic["video_md5"] = md5;
-            Statisitics(dic);
+            Statistics(dic);
         }
 
         public static void AddTask(string uid, int pid, long roomid)
@@ -106,7 +106,7 @@ namespace VODRecorder2
             Dictionary<string, object> dic = InitStatisticProperty(ActionEmun.TASK_ADD, uid);
             dic["platform_id"] = pid;
             dic["room_id"] = roomid;
-            Statisitics(dic);
+            Statistics(dic);
         }
 
         public static void DeleteTask(string uid, int pid, long roomid)
@@ -114,13 +114,13 @@ namespace VODRecorder2
             Dictionary<string, object> dic = InitStatisticProperty(ActionEmun.TASK_DELETE, uid);
             dic["platform_id"] = pid;
             dic["room_id"] = roomid;
-            Statisitics(dic);
+            Statistics(dic);
         }
 
         public static void CutVideo(string uid, string guid) {
             Dictionary<string, object> dic = InitStatisticProperty(ActionEmun.CUT_VIDEO_START, uid);
             dic["guid"] = guid;
-            Statisitics(dic);
+            Statistics(dic);
         }
 
         public static void CutVideoComplete(string uid, string guid, string md5, double duration, ulong size) {
@@ -129,17 +129,17 @@ namespace VODRecorder2
             dic["video_md5"] = md5;
             dic["duration"] = duration;
             dic["video_size"] = size;
-            Statisitics(dic);
+            Statistics(dic);
         }
 
         public static void UploadVideo(string uid,string md5)
         {
             Dictionary<string, object> dic = InitStatisticProperty(ActionEmun.UPLOAD_VIDEO, uid);
             dic["video_md5"] = md5;
-            Statisitics(dic);
+            Statistics(dic);
         }
 
-        public static void Statisitics(Dictionary<string, object> dic) {
+        public static void Statistics(Dictionary<string, object> dic) {
             try
             {
                 // Finished threads are pruned on each call so the list does not keep growing with

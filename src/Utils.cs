@@ -265,7 +265,7 @@ namespace VODRecorder2
         /// 清理文件夹
         /// </summary>
         /// <param name="srcPath">文件夹路径</param>
-        public static void DelectDir(string srcPath)
+        public static void ClearDir(string srcPath)
         {
             try
             {
@@ -393,7 +393,7 @@ namespace VODRecorder2
         /// <param name="dateTime"></param>
         /// <param name="host_name"></param>
         /// <returns></returns>
-        public static async Task<List<UploadedVideo>> GetUploadedVideoListAsyn(string uid, string dateTime, string host_name)
+        public static async Task<List<UploadedVideo>> GetUploadedVideoListAsync(string uid, string dateTime, string host_name)
         {
             // Returns the server's list only for code 100, and an empty list otherwise.
             using (HttpClient client = new HttpClient())
@@ -439,7 +439,7 @@ namespace VODRecorder2
         /// </summary>
         /// <param name="uid"></param>
         /// <returns></returns>
-        public static async Task<List<ClipVideoUploadDate>> GetClipVideoUploadDateAsyn(string uid)
+        public static async Task<List<ClipVideoUploadDate>> GetClipVideoUploadDateAsync(string uid)
         {
             using (HttpClient client = new HttpClient())
             {

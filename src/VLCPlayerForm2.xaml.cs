@@ -152,8 +152,8 @@ namespace VODRecorder2
         {
             // Enables cutting unless the label reads "0:00:00", the text DurationString yields
             // when the range is unset or end is not after start.
-            var status = DurationTime.Content.ToString();
-            if (status != "0:00:00")
+            var duration = DurationTime.Content.ToString();
+            if (duration != "0:00:00")
                 CutButton.IsEnabled = true;
             else CutButton.IsEnabled = false;
         }
@@ -284,8 +284,7 @@ namespace VODRecorder2
                 }
                 try
                 {
-                    var ss = new FileInfo(Data.Mp4);
-                    DirectoryInfo di = ss.Directory;
+                    DirectoryInfo di = new FileInfo(Data.Mp4).Directory;
                     string clips = Path.Combine(di.FullName, "剪辑");
                     if (!Directory.Exists(clips))
                     {
@@ -346,14 +345,14 @@ namespace VODRecorder2
                             // simply renamed to the final path.
                             if (seek - 0.2 >= 0)
                             {
-                                double seek1 = seek - 0.2;
-                                FFmpegProcess ff1 = new FFmpegProcess();
-                                ff1.DataReceived += (source, dre) =>
+                                double trimStart = seek - 0.2;
+                                FFmpegProcess trimProcess = new FFmpegProcess();
+                                trimProcess.DataReceived += (source, dre) =>
                                 {
                                     progress.Report(CutProgressData.CutVideo);
                                 };
-                                ff1.RunFFmpeg(string.Format(@"-i ""{0}"" {1} -ss {2} ""{3}"" -y", 
-                                    outputTemp, codec, seek1, path));
+                                trimProcess.RunFFmpeg(string.Format(@"-i ""{0}"" {1} -ss {2} ""{3}"" -y", 
+                                    outputTemp, codec, trimStart, path));
                                 if (!(new FileInfo(path)).Exists)
                                 {
                                     progress.Report(CutProgressData.OutputNotFound);
@@ -390,13 +389,13 @@ namespace VODRecorder2
                     }
                     //截图
                     string screenshot = Path.Combine(clips, date + ".jpg");
-                    string commandLine2 = string.Format(@"-i ""{0}"" -vframes 1 -f image2 ""{1}""",
+                    string screenshotArgs = string.Format(@"-i ""{0}"" -vframes 1 -f image2 ""{1}""",
                         path,
                         screenshot);
                     progress.Report(CutProgressData.ScreenShot);
                 
-                    FFmpegProcess ff2 = new FFmpegProcess();
-                    ff2.RunFFmpeg(commandLine2);
+                    FFmpegProcess screenshotProcess = new FFmpegProcess();
+                    screenshotProcess.RunFFmpeg(screenshotArgs);
                     if (!(new FileInfo(screenshot)).Exists)
                     {
                         progress.Report(CutProgressData.ScreenNotFound);

@@ -586,7 +586,7 @@ namespace VODRecorder2
                     clipOutput = newFileName;
 
                     var fileInfo = MediaInfo.GetFileInfo(Data.Mp4);
-                    string audioParam = "-vcodec libx264 -acodec aac";
+                    string codecParam = "-vcodec libx264 -acodec aac";
                     // This indexes FileStreams[1], so a file with fewer than two streams throws.
                     // The catch turns that into OutputNotFound.
                     if (fileInfo.FileStreams[1].Format == "aac" && fileInfo.FileStreams[0].Format == "h264" ||
@@ -597,12 +597,12 @@ namespace VODRecorder2
                         // into precut.mp4. The second drops everything up to 0.2 s before the
                         // first frame marked as a key frame. For example, a first key frame at
                         // 1.48 s gives "-ss 1.28".
-                        audioParam = "-vcodec copy -acodec copy";
+                        codecParam = "-vcodec copy -acodec copy";
                         string precutVideo = Path.Combine(parentDir.ToString(), "precut.mp4");
                         // Both times are formatted as H:mm:ss, so ffmpeg gets whole seconds only.
                         // A start of 75.4 s is sent as "0:01:15".
                         string preCutArg =
-                            $"-i \"{Data.Mp4}\" {audioParam} -ss {new DateTime(Data.StartTick).ToString("H:mm:ss")} -to {new DateTime(Data.EndTick).ToString("H:mm:ss")} \"{precutVideo}\" -y";
+                            $"-i \"{Data.Mp4}\" {codecParam} -ss {new DateTime(Data.StartTick).ToString("H:mm:ss")} -to {new DateTime(Data.EndTick).ToString("H:mm:ss")} \"{precutVideo}\" -y";
 
                         // The first report swaps in the cutting icon. Each ffmpeg output line then
                         // advances the bar.
@@ -628,9 +628,9 @@ namespace VODRecorder2
                         {
                             double seekFirstKeyTime = seekTimeSpan - 0.2;
 
-                            FFmpegProcess ffmpeg2 = new FFmpegProcess();
-                            ffmpeg2.DataReceived += (source, dre) => progress.Report(CutProgressData.CutVideo);
-                            ffmpeg2.RunFFmpeg($"-i \"{precutVideo}\" {audioParam} -ss {seekFirstKeyTime} \"{clipOutput}\" -y");
+                            FFmpegProcess trimFFmpeg = new FFmpegProcess();
+                            trimFFmpeg.DataReceived += (source, dre) => progress.Report(CutProgressData.CutVideo);
+                            trimFFmpeg.RunFFmpeg($"-i \"{precutVideo}\" {codecParam} -ss {seekFirstKeyTime} \"{clipOutput}\" -y");
 
                             if (!new FileInfo(clipOutput).Exists)
                             {
@@ -650,11 +650,11 @@ namespace VODRecorder2
                     else
                     {
                         progress.Report(CutProgressData.CutVideo);
-                        FFmpegProcess precutFFmpeg = new FFmpegProcess();
-                        precutFFmpeg.DataReceived += (source, dre) => progress.Report(CutProgressData.CutVideo);
+                        FFmpegProcess cutFFmpeg = new FFmpegProcess();
+                        cutFFmpeg.DataReceived += (source, dre) => progress.Report(CutProgressData.CutVideo);
                         string ffmpegArg =
-                            $"-i \"{Data.Mp4}\" {audioParam} -ss {new DateTime(Data.StartTick).ToString("H:mm:ss")} -to {new DateTime(Data.EndTick).ToString("H:mm:ss")} \"{clipOutput}\" -y";
-                        precutFFmpeg.RunFFmpeg(ffmpegArg);
+                            $"-i \"{Data.Mp4}\" {codecParam} -ss {new DateTime(Data.StartTick).ToString("H:mm:ss")} -to {new DateTime(Data.EndTick).ToString("H:mm:ss")} \"{clipOutput}\" -y";
+                        cutFFmpeg.RunFFmpeg(ffmpegArg);
 
                         if (!new FileInfo(clipOutput).Exists)
                         {

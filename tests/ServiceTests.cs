@@ -55,12 +55,12 @@ namespace VODRecorder2.Tests
             Assert.Empty(Utils.UploadClipVideoList);
 
             var month = DateTime.Now.ToString("yyyy-MM");
-            var listed = await Utils.GetUploadedVideoListAsyn(user.uid, month, "upload");
+            var listed = await Utils.GetUploadedVideoListAsync(user.uid, month, "upload");
             Assert.Equal(done.Code, listed.Single().id);
             Assert.Equal("我的片段", listed.Single().title);
-            Assert.Empty(await Utils.GetUploadedVideoListAsyn(user.uid, month, "someone else"));
-            Assert.Empty(await Utils.GetUploadedVideoListAsyn("another user", "", ""));
-            var months = await Utils.GetClipVideoUploadDateAsyn(user.uid);
+            Assert.Empty(await Utils.GetUploadedVideoListAsync(user.uid, month, "someone else"));
+            Assert.Empty(await Utils.GetUploadedVideoListAsync("another user", "", ""));
+            var months = await Utils.GetClipVideoUploadDateAsync(user.uid);
             Assert.Equal(month, months.Single().vmonth);
 
             // The same clip a second time is reported as already uploaded.
@@ -78,7 +78,7 @@ namespace VODRecorder2.Tests
 
             Assert.False(await Utils.CommitClip(user.uid, clip, "x", reports));
             Assert.Equal(Utils.CommitClipProgressData.ScreenshotNotFound, reports.All.Single().Status);
-            Assert.Empty(await Utils.GetUploadedVideoListAsyn(user.uid, "", ""));
+            Assert.Empty(await Utils.GetUploadedVideoListAsync(user.uid, "", ""));
         }
 
         [Fact]

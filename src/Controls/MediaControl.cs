@@ -450,7 +450,7 @@ namespace VODRecorder2.Controls
                         default: brush = Brushes.Yellow; break;
                     }
 
-                    BorderTextBlock m = new BorderTextBlock()
+                    BorderTextBlock label = new BorderTextBlock()
                     {
                         Foreground = Brushes.White,
                         FontSize = 20,
@@ -459,7 +459,7 @@ namespace VODRecorder2.Controls
                         HorizontalAlignment = HorizontalAlignment.Left,
                         DataContext = RowNo
                     };
-                    textBlocks.Add(m);
+                    textBlocks.Add(label);
                 }
                 BarrageLabels.Add(group.Key, textBlocks);
             }

@@ -119,22 +119,22 @@ namespace VODRecorder2.Core
                 return;
 
             // The new folder's drive is measured, and warned about, before the change is saved.
-            var l = Utils.GetHardDiskFreeSpace(path);
-            if (l < MinAvailableSpace)
+            var freeSpace = Utils.GetHardDiskFreeSpace(path);
+            if (freeSpace < MinAvailableSpace)
             {
-                MainViewModel.AvailableSpace = l;
+                MainViewModel.AvailableSpace = freeSpace;
                 AlertDialog.Show(1, Utils.GetErrorStr(1003));
             }
-            else if (l < SafeAvailableSpace)
+            else if (freeSpace < SafeAvailableSpace)
             {
-                MainViewModel.AvailableSpace = l;
+                MainViewModel.AvailableSpace = freeSpace;
                 AlertDialog.Show(1, Utils.GetErrorStr(1002));
             }
 
             DBHelper.Instance().UpdateUser_RecPath(null, path);
             REC_SAVE_PATH = path;
             MainViewModel.RecPath = path;
-            MainViewModel.AvailableSpace = l;
+            MainViewModel.AvailableSpace = freeSpace;
         }
 
         /// <summary>

@@ -8,11 +8,11 @@ namespace VODRecorder2.Core
         /// The epoch is converted to local time, so stamps are seconds since local midnight on
         /// January 1 1970.
         /// </summary>
-        static DateTime CurrentTime = TimeZone.CurrentTimeZone.ToLocalTime(new DateTime(1970, 1, 1));
+        static DateTime Epoch = TimeZone.CurrentTimeZone.ToLocalTime(new DateTime(1970, 1, 1));
 
         public static long ToTimeStamp(this DateTime dateTime)
         {
-            long totaltime = (long)(dateTime - CurrentTime).TotalSeconds;
+            long totaltime = (long)(dateTime - Epoch).TotalSeconds;
             return totaltime;
         }
 
@@ -22,7 +22,7 @@ namespace VODRecorder2.Core
             // seconds. Input must be whole seconds as digits.
             long lTime = long.Parse(timeStamp + "0000000");
             TimeSpan toNow = new TimeSpan(lTime);
-            return CurrentTime.Add(toNow);
+            return Epoch.Add(toNow);
         }
     }
 }

@@ -283,7 +283,7 @@ namespace VODRecorder2.ViewModel
             VideoRoomManager = new VideoRoomManagerViewModel(this);
             VideoDetailManager = new VideoDetailManagerViewModel(this);
         }
-        public void Refsh()
+        public void Refresh()
         {
             // Queued on the dispatcher so the collections bound to the view are changed on its
             // thread. Passing null keeps the current search text. The search does nothing if

@@ -364,7 +364,7 @@ namespace VODRecorder2.db
         {
            // Columns are read from an empty-or-not SELECT *, so this costs an extra query per save
            // and matches property names case-sensitively.
-           List<string> colums = QueryColunms(tableName);
+           List<string> columns = QueryColumns(tableName);
            StringBuilder sql = new StringBuilder();
            List<SQLiteParameter> parameters = new List<SQLiteParameter>();
 
@@ -377,7 +377,7 @@ namespace VODRecorder2.db
             {
                // "id" is compared case-insensitively, so any property named Id, ID or id is left
                // to AUTOINCREMENT.
-               if(!p.Name.ToLower().Equals("id") && colums.Contains(p.Name))
+               if(!p.Name.ToLower().Equals("id") && columns.Contains(p.Name))
                {
                     sql.Append(p.Name);
                     sql.Append(",");
@@ -391,7 +391,7 @@ namespace VODRecorder2.db
             sql.Append(") VALUES (");
             foreach(PropertyInfo p in propertyInfos)
             {
-                if(!p.Name.ToLower().Equals("id") && colums.Contains(p.Name))
+                if(!p.Name.ToLower().Equals("id") && columns.Contains(p.Name))
                 {
                     // Only strings are bound as parameters; a null string is saved as an empty
                     // string, not NULL.
@@ -465,18 +465,18 @@ namespace VODRecorder2.db
         /// Relies on the reader exposing column names even when the table is empty; throws the
         /// query's error if the table does not exist.
         /// </summary>
-        private List<string> QueryColunms(String tableName)
+        private List<string> QueryColumns(String tableName)
         {
-            List<string> colums = new List<string>();
+            List<string> columns = new List<string>();
 
             string sql = $"select * from {tableName} ";
             DbDataReader reader = ExecuteReader(LocalDbConnectionString, sql);
             for (int i = 0; i < reader.FieldCount;i++)
             {
-                colums.Add(reader.GetName(i));
+                columns.Add(reader.GetName(i));
             }
             reader.Close();
-            return colums;
+            return columns;
         }
 
 
@@ -488,7 +488,7 @@ namespace VODRecorder2.db
         {
             List<T> ts = new List<T>();
 
-            List<string> colums = QueryColunms(tableName);
+            List<string> columns = QueryColumns(tableName);
 
             string sql = $"select * from {tableName} ";
             if (cmd!=null)
@@ -499,14 +499,14 @@ namespace VODRecorder2.db
             while (reader.Read())
             {
                 T t = new T();
-                PropertyInfo[] piis = t.GetType().GetProperties();
-                foreach (PropertyInfo p in piis)
+                PropertyInfo[] propertyInfos = t.GetType().GetProperties();
+                foreach (PropertyInfo p in propertyInfos)
                 {
                     // Any value that fails to parse leaves that property at its default instead of
                     // failing the row.
                     try
                     {
-                        if (!colums.Contains(p.Name))
+                        if (!columns.Contains(p.Name))
                         {
                             continue;
                         }
@@ -592,10 +592,10 @@ namespace VODRecorder2.db
             PropertyInfo[] propertyInfos = t.GetType().GetProperties();
             // If there is no Id property, id stays -1 and the update matches no row.
             int id = -1;
-            List<string> colums = QueryColunms(tableName);
+            List<string> columns = QueryColumns(tableName);
             foreach (PropertyInfo p in propertyInfos)
             {
-                if (!p.Name.ToLower().Equals("id") && colums.Contains(p.Name))
+                if (!p.Name.ToLower().Equals("id") && columns.Contains(p.Name))
                 {
                     command.Append(p.Name);
                     command.Append("=");
@@ -750,26 +750,26 @@ namespace VODRecorder2.db
         /// Takes the columns from the reader, so joined or derived columns such as Memo and
         /// BarrageState are also mapped.
         /// </summary>
-        private List<string> QueryColunms(DbDataReader reader)
+        private List<string> QueryColumns(DbDataReader reader)
         {
-            List<string> colums = new List<string>();
+            List<string> columns = new List<string>();
            
             for (int i = 0; i < reader.FieldCount; i++)
             {
-                colums.Add(reader.GetName(i));
+                columns.Add(reader.GetName(i));
             }
-            return colums;
+            return columns;
         }
 
-        private  T GetModel<T>(DbDataReader reader,List<String> colums) where T : new()
+        private  T GetModel<T>(DbDataReader reader,List<String> columns) where T : new()
         {
             T t = new T();
-            PropertyInfo[] piis = t.GetType().GetProperties();
-            foreach (PropertyInfo p in piis)
+            PropertyInfo[] propertyInfos = t.GetType().GetProperties();
+            foreach (PropertyInfo p in propertyInfos)
             {
                 try
                 {
-                    if (!colums.Contains(p.Name))
+                    if (!columns.Contains(p.Name))
                     {
                         continue;
                     }
@@ -826,10 +826,10 @@ namespace VODRecorder2.db
             string sql = $" select * from ( select t1.*,t2.Memo,t2.BarrageState \r\n                from {TABLE_RECORDVIDEO} t1\r\n                left join {TABLE_RECORDVIDEO_EXT} t2 on t1.Id=t2.RecordVideoId )\r\n                {cmd}";
             using (DbDataReader reader = ExecuteReader(LocalDbConnectionString, sql))
             {
-                List<string> colums = QueryColunms(reader);
+                List<string> columns = QueryColumns(reader);
                 while (reader.Read())
                 {
-                   recordVideos.Add(GetModel<RecordVideo>(reader,colums));
+                   recordVideos.Add(GetModel<RecordVideo>(reader,columns));
                 }
             }
             return recordVideos;
@@ -899,13 +899,13 @@ namespace VODRecorder2.db
             try
             {
                 String sql = $"SELECT * FROM {TABLE_CONFIG}";
-                DbDataReader rader = ExecuteReader(LocalDbConnectionString, sql);
-                while (rader.Read())
+                DbDataReader reader = ExecuteReader(LocalDbConnectionString, sql);
+                while (reader.Read())
                 {
                     // With several config rows, the last row read decides the version.
-                    version = int.Parse($"{rader["VERSION"]}");
+                    version = int.Parse($"{reader["VERSION"]}");
                 }
-                rader.Close();
+                reader.Close();
             }catch(Exception e)
             {
 
@@ -920,13 +920,13 @@ namespace VODRecorder2.db
             try
             {
                 String sql = $"SELECT * FROM {TABLE_CONFIG}";
-                DbDataReader rader = ExecuteReader(LocalDbConnectionString, sql);
-                while (rader.Read())
+                DbDataReader reader = ExecuteReader(LocalDbConnectionString, sql);
+                while (reader.Read())
                 {
                     // Returns null when the stored text is empty or not valid JSON for UserInfo.
-                    info = JsonConvert.DeserializeObject<UserInfo>($"{rader["UserInfo"]}");
+                    info = JsonConvert.DeserializeObject<UserInfo>($"{reader["UserInfo"]}");
                 }
-                rader.Close();
+                reader.Close();
             }catch(Exception e)
             {
 
@@ -965,10 +965,10 @@ namespace VODRecorder2.db
             try
             {
                 String sql = $"SELECT * FROM {TABLE_CONFIG}";
-                DbDataReader rader = ExecuteReader(LocalDbConnectionString, sql);
-                while (rader.Read())
+                DbDataReader reader = ExecuteReader(LocalDbConnectionString, sql);
+                while (reader.Read())
                 {
-                    path = $"{rader["RecPath"]}";
+                    path = $"{reader["RecPath"]}";
                 }
                 // An empty RecPath falls back to a folder next to the executable; the fallback is
                 // not saved.
@@ -976,7 +976,7 @@ namespace VODRecorder2.db
                 {
                     path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "泡面番视频下载");
                 }
-                rader.Close();
+                reader.Close();
             }
             catch (Exception e)
             {
@@ -1013,12 +1013,12 @@ namespace VODRecorder2.db
         {
             List < String > urls = new List<string>();
             String sql = $"SELECT * FROM {TABLE_TASK}";
-            DbDataReader rader = ExecuteReader(LocalDbConnectionString, sql);
-            while (rader.Read())
+            DbDataReader reader = ExecuteReader(LocalDbConnectionString, sql);
+            while (reader.Read())
             {
-                urls.Add($"{rader["Url"]}");
+                urls.Add($"{reader["Url"]}");
             }
-            rader.Close();
+            reader.Close();
 
             return urls;
 
