@@ -604,7 +604,7 @@ namespace VODRecorder2
 							}
 							base.Dispatcher.Invoke((Action)delegate
 							{
-								AlertDialog.Show(1, Utils.GetErrorStr(1003));
+								AlertDialog.Show(1, Utils.GetErrorStr((int)Utils.ErrorCode.FILE_SPANCE_OVER));
 							});
 						}
 					}
@@ -703,7 +703,7 @@ namespace VODRecorder2
 				// starts.
 				if (AppHelper.Instance.REC_SAVE_PATH.Length < 1)
 				{
-					System.Windows.MessageBox.Show(Utils.GetErrorStr(998));
+					System.Windows.MessageBox.Show(Utils.GetErrorStr((int)Utils.ErrorCode.OPEN_FILE_ERROR));
 				}
 				else if (recordingTask.TaskStatus == TaskStatus.Prepared)
 				{
@@ -804,7 +804,7 @@ namespace VODRecorder2
 			{
 				if (AppHelper.Instance.REC_SAVE_PATH.Length < 1)
 				{
-					System.Windows.MessageBox.Show(Utils.GetErrorStr(998));
+					System.Windows.MessageBox.Show(Utils.GetErrorStr((int)Utils.ErrorCode.OPEN_FILE_ERROR));
 					return;
 				}
 				if (!AppHelper.Instance.CheckSpace())

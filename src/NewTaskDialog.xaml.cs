@@ -16,7 +16,7 @@ namespace VODRecorder2
     {
         static int MAXCOUNT = 5;
         public List<string> RoomUrlsArr = new List<string>();
-        public int CanRecCount = 5;
+        public int CanRecCount = MAXCOUNT;
 
         public NewTaskDialog(int count = 0)
         {

@@ -672,7 +672,7 @@ namespace VODRecorder2
         private static long SecToTicks(float sec)
         {
             // One second is 10,000,000 ticks, e.g. 1.5 s gives 15,000,000.
-            return (long)(sec * 1000 * 10000);
+            return (long)(sec * TimeSpan.TicksPerSecond);
         }
     }
 }

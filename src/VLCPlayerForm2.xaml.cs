@@ -33,12 +33,12 @@ namespace VODRecorder2
         private long SecToTicks(double sec)
         {
             // 1 s = 1,000 ms and 1 ms = 10,000 ticks of 100 ns; e.g. 2.5 s gives 25,000,000 ticks.
-            return (long)(sec * 1000d * 10000d);
+            return (long)(sec * TimeSpan.TicksPerSecond);
         }
 
         private long MilSecToTicks(long milSec)
         {
-            return milSec * 10000;
+            return milSec * TimeSpan.TicksPerMillisecond;
         }
 
         private FormStatus status;

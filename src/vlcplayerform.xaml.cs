@@ -209,7 +209,7 @@ namespace VODRecorder2
         /// </summary>
         private long SecToTicks(float sec)
         {
-            return (long) (sec * 1000f * TimeSpan.TicksPerMillisecond);
+            return (long) (sec * TimeSpan.TicksPerSecond);
         }
 
         /// <summary>
@@ -290,8 +290,7 @@ namespace VODRecorder2
 
         private void MediaPlayer_MediaChanged(object sender, VlcMediaPlayerMediaChangedEventArgs e)
         {
-            // 1e+7f is the number of ticks per second, the same factor SecToTicks uses.
-            TimeLabel.Content = $"0:00:00/{new DateTime((long) (Data.Video.Duration.Value * 1e+7f)).ToString("H:mm:ss")}";
+            TimeLabel.Content = $"0:00:00/{new DateTime((long) (Data.Video.Duration.Value * TimeSpan.TicksPerSecond)).ToString("H:mm:ss")}";
         }
 
         private void MediaPlayer_VlcLibDirectoryNeeded(object sender, VlcLibDirectoryNeededEventArgs e)

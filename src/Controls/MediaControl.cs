@@ -145,7 +145,7 @@ namespace VODRecorder2.Controls
         private long SecToTicks(double sec)
         {
             // Turns seconds into ticks; 1.5 s gives 1.5*1000*10000 = 15,000,000.
-            return (long)(sec * 1000 * TimeSpan.TicksPerMillisecond);
+            return (long)(sec * TimeSpan.TicksPerSecond);
         }
 
         private long MilSecToTicks(double milSec)

@@ -97,13 +97,13 @@ namespace VODRecorder2.Core
             // shows only 1002.
             if ((decimal)MainViewModel.AvailableSpace < MinAvailableSpace)
             {
-                AlertDialog.Show(1, Utils.GetErrorStr(1003));
+                AlertDialog.Show(1, Utils.GetErrorStr((int)Utils.ErrorCode.FILE_SPANCE_OVER));
                 return false;
             }
 
             if ((decimal)MainViewModel.AvailableSpace < SafeAvailableSpace)
             {
-                AlertDialog.Show(1, Utils.GetErrorStr(1002));
+                AlertDialog.Show(1, Utils.GetErrorStr((int)Utils.ErrorCode.FILE_SPANCE_SALFE));
             }
 
             return true;
@@ -123,12 +123,12 @@ namespace VODRecorder2.Core
             if (freeSpace < MinAvailableSpace)
             {
                 MainViewModel.AvailableSpace = freeSpace;
-                AlertDialog.Show(1, Utils.GetErrorStr(1003));
+                AlertDialog.Show(1, Utils.GetErrorStr((int)Utils.ErrorCode.FILE_SPANCE_OVER));
             }
             else if (freeSpace < SafeAvailableSpace)
             {
                 MainViewModel.AvailableSpace = freeSpace;
-                AlertDialog.Show(1, Utils.GetErrorStr(1002));
+                AlertDialog.Show(1, Utils.GetErrorStr((int)Utils.ErrorCode.FILE_SPANCE_SALFE));
             }
 
             DBHelper.Instance().UpdateUser_RecPath(null, path);
