@@ -53,11 +53,11 @@ namespace VODRecorder2
 			// The two timers are local variables with no other reference kept, and they run for as
 			// long as the window does. Their handlers update the view model from a non-UI thread.
 			System.Timers.Timer downloadTimer = new System.Timers.Timer();
-			downloadTimer.Elapsed += new ElapsedEventHandler(DownloadTask);
+			downloadTimer.Elapsed += DownloadTask;
 			downloadTimer.Interval = 1000d;
 			downloadTimer.Enabled = true;
 			System.Timers.Timer uploadTimer = new System.Timers.Timer();
-			uploadTimer.Elapsed += new ElapsedEventHandler(UploadTask);
+			uploadTimer.Elapsed += UploadTask;
 			uploadTimer.Interval = 1000d;
 			uploadTimer.Enabled = true;
 		}
@@ -97,7 +97,7 @@ namespace VODRecorder2
 
 		private void Window_Loaded(object sender, RoutedEventArgs e)
 		{
-			MainTabControl.SelectionChanged += new SelectionChangedEventHandler(TabControl_SelectionChanged);
+			MainTabControl.SelectionChanged += TabControl_SelectionChanged;
 			AddTask(DBHelper.Instance().QueryTaskUrls());
 		}
 
@@ -123,17 +123,15 @@ namespace VODRecorder2
 		{
 			try
 			{
-				string roomUrl = url;
 				IEnumerable<PlatformData> matchedPlatforms =
 					from item in new PlatformList()
-					where roomUrl.IndexOf(item.Host) >= 0
+					where url.IndexOf(item.Host) >= 0
 					select item;
 				if (matchedPlatforms.Count() == 0)
 				{
 					throw new Exception("输入的链接暂时没有提供直播录像.");
 				}
-				int roomParserId = matchedPlatforms.ElementAt(0).Id;
-				if (!(new Regex("(http|https):\\/\\/[\\w\\-_]+(\\.[\\w\\-_]+)+([\\w\\-\\.,@?^=%&amp;:/~\\+#]*[\\w\\-\\@?^=%&amp;/~\\+#])?", RegexOptions.None)).IsMatch(roomUrl))
+				if (!(new Regex("(http|https):\\/\\/[\\w\\-_]+(\\.[\\w\\-_]+)+([\\w\\-\\.,@?^=%&amp;:/~\\+#]*[\\w\\-\\@?^=%&amp;/~\\+#])?", RegexOptions.None)).IsMatch(url))
 				{
 					throw new Exception("输入的链接格式不正确.");
 				}
@@ -183,7 +181,7 @@ namespace VODRecorder2
 		private void UploadTask(object sender, EventArgs e)
 		{
 			string text = "0KB";
-			if (Enumerable.Count<ClipVideo>(Utils.UploadClipVideoList) <= 0)
+			if (Utils.UploadClipVideoList.Count <= 0)
 			{
 				uploadSec = 1;
 				Utils.UploadSize = 0;
@@ -229,7 +227,7 @@ namespace VODRecorder2
 			List<ClipVideo> res = DBHelper.Instance().QueryDatas<ClipVideo>(DBHelper.TABLE_CLIPVIDEO, strBuilder.ToString());
 			// Rows that are in the upload queue are replaced by the queued instances. The list
 			// then shows their live progress and status instead of stale database copies.
-			for (int j = 0; j < Enumerable.Count<ClipVideo>(res); j++)
+			for (int j = 0; j < res.Count; j++)
 			{
 				foreach (ClipVideo uploadClipVideo in Utils.UploadClipVideoList)
 				{
@@ -551,8 +549,7 @@ namespace VODRecorder2
 
 		private async void DeleteClipVideo_Click(object sender, RoutedEventArgs e)
 		{
-			System.Windows.Forms.MessageBoxButtons buttons;
-			if ((await AppHelper.Instance.CheckUserAsync()) && System.Windows.Forms.MessageBox.Show("确定要删除该视频吗?", "删除视频", buttons = System.Windows.Forms.MessageBoxButtons.OKCancel) == System.Windows.Forms.DialogResult.OK)
+			if ((await AppHelper.Instance.CheckUserAsync()) && System.Windows.Forms.MessageBox.Show("确定要删除该视频吗?", "删除视频", System.Windows.Forms.MessageBoxButtons.OKCancel) == System.Windows.Forms.DialogResult.OK)
 			{
 				ClipVideo clipVideo = (ClipVideo)((FrameworkElement)sender).DataContext;
 				// Only the database row is deleted. The video file stays on disk.
@@ -579,13 +576,13 @@ namespace VODRecorder2
 					// Compared as decimal against the configured minimum. When free space falls
 					// below it, every running task is stopped and the user is warned once per
 					// pass.
-					if ((decimal)AppHelper.Instance.MainViewModel.AvailableSpace < AppHelper.Instance.MinAvailableSpace)
+					if (AppHelper.Instance.MainViewModel.AvailableSpace < AppHelper.Instance.MinAvailableSpace)
 					{
 						IEnumerable<RecordingTask> runnings =
 							from item in TaskList.ToList()
 							where item.TaskStatus == TaskStatus.Running
 							select item;
-						if (Enumerable.Count<RecordingTask>(runnings) > 0)
+						if (runnings.Count() > 0)
 						{
 							// The query is evaluated lazily, so the status is read again for each
 							// task. A task that stopped on its own in the meantime is skipped.
@@ -631,7 +628,7 @@ namespace VODRecorder2
 				where item.TaskStatus == TaskStatus.Running
 				select item;
 			string netSpeed = "0KB";
-			if (Enumerable.Count<RecordingTask>(runnings) <= 0)
+			if (runnings.Count() <= 0)
 			{
 				downloadSec = 1;
 				Recorder.downLoadSize = 0;
@@ -669,9 +666,9 @@ namespace VODRecorder2
 				PlatformList platformList = new PlatformList();
 				foreach (string url in urlList)
 				{
-					if (Enumerable.Count<RecordingTask>(from item in TaskList
+					if ((from item in TaskList
 						where url.Equals(item.Url)
-						select item) < 1)
+						select item).Count() < 1)
 					{
 						// New tasks take the current state of the "select all" box.
 						RecordingTask room = new RecordingTask(url)
@@ -682,9 +679,9 @@ namespace VODRecorder2
 							from item in platformList
 							where url.IndexOf(item.Host) >= 0
 							select item;
-						if (Enumerable.Count<PlatformData>(matchedPlatforms) > 0)
+						if (matchedPlatforms.Count() > 0)
 						{
-							room.PlatformName = Enumerable.First<PlatformData>(matchedPlatforms).PlatformName;
+							room.PlatformName = matchedPlatforms.First().PlatformName;
 							TaskList.Add(room);
 							Recorder.AddRoom(room);
 							DBHelper.Instance().SaveTaskUrl(url);
@@ -736,7 +733,6 @@ namespace VODRecorder2
 
 		private async void DeleteTask_Click(object sender, RoutedEventArgs e)
 		{
-			System.Windows.Forms.MessageBoxButtons buttons;
 			if ((await AppHelper.Instance.CheckUserAsync()))
 			{
 				RecordingTask task = (RecordingTask)((FrameworkElement)sender).DataContext;
@@ -747,7 +743,7 @@ namespace VODRecorder2
 				{
 					System.Windows.MessageBox.Show("请先停止录制任务!");
 				}
-				else if (System.Windows.Forms.MessageBox.Show("确定要删除该任务吗?", "提示", buttons = System.Windows.Forms.MessageBoxButtons.OKCancel) == System.Windows.Forms.DialogResult.OK)
+				else if (System.Windows.Forms.MessageBox.Show("确定要删除该任务吗?", "提示", System.Windows.Forms.MessageBoxButtons.OKCancel) == System.Windows.Forms.DialogResult.OK)
 				{
 					TaskList.Remove(task);
 					bool allCheck = true;

@@ -124,7 +124,7 @@ namespace VODRecorder2
             {
                 // Returns null for a key that is not in appSettings, and "" only when the
                 // configuration itself cannot be read.
-                result = ConfigurationManager.AppSettings[key] ?? null;
+                result = ConfigurationManager.AppSettings[key];
             }
             catch (ConfigurationErrorsException)
             {
@@ -611,7 +611,6 @@ namespace VODRecorder2
         private static Task<bool> UploadAsync(string uid, FileStream videoFS, FileStream jpgFS, string title, IProgress<CommitClipProgressInfo> progress, string md5)
         {
             var tcs = new TaskCompletionSource<bool>();
-            Task<bool> uploadTask = tcs.Task;
             // The callback can run many times. TrySetResult is used so that a later call after the
             // task has completed does not throw.
             Http.UploadFile(ConfigurationManager.AppSettings["UPLOAD_URL"], videoFS, md5 + ".mp4", md5 + "_mp4", 0, (bool err, long UploadedSize, long TotalSize) => {
@@ -661,7 +660,7 @@ namespace VODRecorder2
                 }
                 return true;
             }, null);
-            return uploadTask;
+            return tcs.Task;
         }
 
         /// <summary>

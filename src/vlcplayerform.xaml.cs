@@ -573,16 +573,10 @@ namespace VODRecorder2
                         Directory.CreateDirectory(clipDir);
                     }
 
-                    string newFileNameBase = "";
-                    string newFileName = "";
-                    string clipOutput = "";
-
-
                     // The name comes from the current second, so two cuts within one second share
                     // a name and -y overwrites the first.
-                    newFileNameBase = DateTime.Now.ToString("yyyyMMddHHmmss");
-                    newFileName = Path.Combine(clipDir, $"{newFileNameBase}.mp4");
-                    clipOutput = newFileName;
+                    string newFileNameBase = DateTime.Now.ToString("yyyyMMddHHmmss");
+                    string newFileName = Path.Combine(clipDir, $"{newFileNameBase}.mp4");
 
                     var fileInfo = MediaInfo.GetFileInfo(Data.Mp4);
                     string codecParam = "-vcodec libx264 -acodec aac";
@@ -629,9 +623,9 @@ namespace VODRecorder2
 
                             FFmpegProcess trimFFmpeg = new FFmpegProcess();
                             trimFFmpeg.DataReceived += (source, dre) => progress.Report(CutProgressData.CutVideo);
-                            trimFFmpeg.RunFFmpeg($"-i \"{precutVideo}\" {codecParam} -ss {seekFirstKeyTime} \"{clipOutput}\" -y");
+                            trimFFmpeg.RunFFmpeg($"-i \"{precutVideo}\" {codecParam} -ss {seekFirstKeyTime} \"{newFileName}\" -y");
 
-                            if (!new FileInfo(clipOutput).Exists)
+                            if (!new FileInfo(newFileName).Exists)
                             {
                                 progress.Report(CutProgressData.OutputNotFound);
                                 return;
@@ -643,7 +637,7 @@ namespace VODRecorder2
                         }
                         else
                         {
-                            File.Move(precutVideo, clipOutput);
+                            File.Move(precutVideo, newFileName);
                         }
                     }
                     else
@@ -652,10 +646,10 @@ namespace VODRecorder2
                         FFmpegProcess cutFFmpeg = new FFmpegProcess();
                         cutFFmpeg.DataReceived += (source, dre) => progress.Report(CutProgressData.CutVideo);
                         string ffmpegArg =
-                            $"-i \"{Data.Mp4}\" {codecParam} -ss {new DateTime(Data.StartTick).ToString("H:mm:ss")} -to {new DateTime(Data.EndTick).ToString("H:mm:ss")} \"{clipOutput}\" -y";
+                            $"-i \"{Data.Mp4}\" {codecParam} -ss {new DateTime(Data.StartTick).ToString("H:mm:ss")} -to {new DateTime(Data.EndTick).ToString("H:mm:ss")} \"{newFileName}\" -y";
                         cutFFmpeg.RunFFmpeg(ffmpegArg);
 
-                        if (!new FileInfo(clipOutput).Exists)
+                        if (!new FileInfo(newFileName).Exists)
                         {
                             progress.Report(CutProgressData.OutputNotFound);
                             return;

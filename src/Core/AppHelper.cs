@@ -95,13 +95,13 @@ namespace VODRecorder2.Core
 
             // The warning alerts are exclusive: under 5 shows only error 1003, between 5 and 10
             // shows only 1002.
-            if ((decimal)MainViewModel.AvailableSpace < MinAvailableSpace)
+            if (MainViewModel.AvailableSpace < MinAvailableSpace)
             {
                 AlertDialog.Show(1, Utils.GetErrorStr((int)Utils.ErrorCode.FILE_SPANCE_OVER));
                 return false;
             }
 
-            if ((decimal)MainViewModel.AvailableSpace < SafeAvailableSpace)
+            if (MainViewModel.AvailableSpace < SafeAvailableSpace)
             {
                 AlertDialog.Show(1, Utils.GetErrorStr((int)Utils.ErrorCode.FILE_SPANCE_SALFE));
             }

@@ -12,8 +12,7 @@ namespace VODRecorder2.Core
 
         public static long ToTimeStamp(this DateTime dateTime)
         {
-            long totaltime = (long)(dateTime - Epoch).TotalSeconds;
-            return totaltime;
+            return (long)(dateTime - Epoch).TotalSeconds;
         }
 
         public static DateTime ToDateTime(this string timeStamp)

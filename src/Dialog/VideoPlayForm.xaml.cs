@@ -53,7 +53,7 @@ namespace VODRecorder2.Dialog
         {
             // Maps the click's x-position to a media position, e.g. a click at 100 on a 400-wide
             // bar with 8000 MediaTicks seeks to 2000.
-            var value =  (long)((double)MediaPlayer.MediaTicks * e.GetPosition(TimeLine).X / TimeLine.ActualWidth);
+            var value =  (long)(MediaPlayer.MediaTicks * e.GetPosition(TimeLine).X / TimeLine.ActualWidth);
             ViewModel.To.Execute(value);
         }
 

@@ -729,13 +729,13 @@ namespace VODRecorder2.db
                 {
                     RecordRoom r = new RecordRoom()
                     {
-                        PlatformId = ConvertExpansion.ToType<int>(reader["PlatformId"], 0),
-                        RoomId = ConvertExpansion.ToType<long>(reader["RoomId"], 0),
-                        RoomTitle = ConvertExpansion.ToType<string>(reader["RoomTitle"], null),
-                        Anchor = ConvertExpansion.ToType<string>(reader["Anchor"], null),
-                        RoomUrl = ConvertExpansion.ToType<string>(reader["RoomUrl"], null),
-                        VideoCount = ConvertExpansion.ToType<int>(reader["VideoCount"], 0),
-                        Time = ConvertExpansion.ToType<DateTime>(reader["RecordEnd"], new DateTime())
+                        PlatformId = reader["PlatformId"].ToType<int>(0),
+                        RoomId = reader["RoomId"].ToType<long>(0),
+                        RoomTitle = reader["RoomTitle"].ToType<string>(null),
+                        Anchor = reader["Anchor"].ToType<string>(null),
+                        RoomUrl = reader["RoomUrl"].ToType<string>(null),
+                        VideoCount = reader["VideoCount"].ToType<int>(0),
+                        Time = reader["RecordEnd"].ToType<DateTime>(new DateTime())
                     };
                     recordRooms.Add(r);
                 }
@@ -842,7 +842,7 @@ namespace VODRecorder2.db
         public void ChangeMemo(long videoId, string memo)
         {
             string countSql = $"select count(1) from {TABLE_RECORDVIDEO_EXT} where RecordVideoId={videoId}";
-            int count = ConvertExpansion.ToType<int>(ExecuteScalar(LocalDbConnectionString, countSql), 0);
+            int count = ExecuteScalar(LocalDbConnectionString, countSql).ToType<int>(0);
 
             string sql = "";
 
@@ -864,7 +864,7 @@ namespace VODRecorder2.db
         public void ChangeBState(long videoId,int state)
         {
             string countSql = $"select count(1) from {TABLE_RECORDVIDEO_EXT} where RecordVideoId={videoId}";
-            int count = ConvertExpansion.ToType<int>(ExecuteScalar(LocalDbConnectionString, countSql), 0);
+            int count = ExecuteScalar(LocalDbConnectionString, countSql).ToType<int>(0);
 
             string sql = "";
 
