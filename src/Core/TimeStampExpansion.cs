@@ -20,8 +20,8 @@ namespace VODRecorder2.Core
             // Appending seven zeros turns seconds into ticks: "5" becomes 50,000,000 ticks, five
             // seconds. Input must be whole seconds as digits.
             long lTime = long.Parse(timeStamp + "0000000");
-            TimeSpan toNow = new TimeSpan(lTime);
-            return Epoch.Add(toNow);
+            TimeSpan sinceEpoch = new TimeSpan(lTime);
+            return Epoch.Add(sinceEpoch);
         }
     }
 }
