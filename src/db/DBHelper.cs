@@ -54,26 +54,19 @@ namespace VODRecorder2.db
         /// </summary>
         private DBHelper()
         {
-            try
+            FileInfo file = new FileInfo(dbpath);
+            if (!file.Exists)
             {
-                FileInfo file = new FileInfo(dbpath);
-                if (!file.Exists)
+                if (!file.Directory.Exists)
                 {
-                    if (!file.Directory.Exists)
-                    {
-                        file.Directory.Create();
-                    }
-                    SQLiteConnection.CreateFile(file.FullName);
-                    UpdateTable();
+                    file.Directory.Create();
                 }
-                else
-                {
-                    UpdateTable();
-                }
+                SQLiteConnection.CreateFile(file.FullName);
+                UpdateTable();
             }
-            catch (Exception)
+            else
             {
-                throw;
+                UpdateTable();
             }
         }
 
