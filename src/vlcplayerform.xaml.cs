@@ -290,7 +290,7 @@ namespace VODRecorder2
 
         private void MediaPlayer_MediaChanged(object sender, VlcMediaPlayerMediaChangedEventArgs e)
         {
-            TimeLabel.Content = $"0:00:00/{new DateTime((long) (Data.Video.Duration.Value * TimeSpan.TicksPerSecond)).ToString("H:mm:ss")}";
+            TimeLabel.Content = $"0:00:00/{new DateTime(SecToTicks(Data.Video.Duration.Value)).ToString("H:mm:ss")}";
         }
 
         private void MediaPlayer_VlcLibDirectoryNeeded(object sender, VlcLibDirectoryNeededEventArgs e)
